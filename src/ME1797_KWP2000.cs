@@ -100,6 +100,43 @@ namespace ME1797
             return true;
         }
 
+        // Подключается к ЭБУ через устройство DiSco. Все типы ЭБУ используют один протокол.
+        private void Connect(ECUType type)
+        {
+            if (false == api.OpenDevice(DeviceType.SMART_MODULE, "*", "*"))
+            {
+                MessageBox.Show("К компьютеру не подключено ни одно устройство DiSco");
+                return;
+            }
+            if (false == LoadProtocol())
+            {
+                MessageBox.Show("Ошибка загрузки протокола");
+                api.CloseDevice();
+                return;
+            }
+
+            api.powerManagment.SetPowerLineState(PowerLine.UPLOAD, PowerLineState.LINE_ON);
+            connectionControl = api.protocolManager.PrioritySender.ConnectionControl;
+            AddConnectionControlEvents();
+            connectionControl.Connect();
+        }
+
+        // Подписывается на события подключения и выполнения очередей команд.
+        private void AddConnectionControlEvents()
+        {
+            connectionControl.OnConnectionStateChanged += HandleConnectionControlEvent;
+            connectionControl.Exchange.OnSequenceStep += HandleSequenceStepEvent;
+            connectionControl.Exchange.OnSequenceComplete += HandleSequenceCompleteEvent;
+        }
+
+        // Отписывается от событий подключения и выполнения очередей команд.
+        private void RemoveConnectionControlEvents()
+        {
+            connectionControl.OnConnectionStateChanged -= HandleConnectionControlEvent;
+            connectionControl.Exchange.OnSequenceStep -= HandleSequenceStepEvent;
+            connectionControl.Exchange.OnSequenceComplete -= HandleSequenceCompleteEvent;
+        }
+
         // Отключается от девайса.
         private bool Disconnect()
         {

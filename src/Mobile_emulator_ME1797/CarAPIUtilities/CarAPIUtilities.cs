@@ -18,10 +18,46 @@ namespace CarAPIUtilities
                 return true;
         }
 
+        public bool OpenDevice(DeviceType deviceType, string serial, string guid)
+        {
+            bool opened = false;
+            switch (deviceType)
+            {
+                case DeviceType.SMART_MODULE:
+                    opened = OpenDevice_DiSco(serial, guid);
+                    break;
+                case DeviceType.COM:
+                    opened = OpenDevice_COM(serial, guid);
+                    break;
+                case DeviceType.ELM327:
+                    opened = OpenDevice_ELM327(serial, guid);
+                    break;
+                case DeviceType.DSCO2CAN:
+                    opened = OpenDevice_DiSco2CAN(serial, guid);
+                    break;
+                case DeviceType.SCANMASTERCAN:
+                    opened = OpenDevice_ScanMasterCAN(serial, guid);
+                    break;
+            }
+            if (!opened)
+                return false;
+
+            // Линии питания несёт DiSco, обмен идёт через открытое устройство.
+            powerManagment.AttachDevice(securityDiagDevice);
+            protocolManager.AttachDevice(diagDevice);
+            return true;
+        }
+
         public void CloseDevice()
         {
             DetachManagers();
             DetachDiagDevices();
+        }
+
+        private void DetachManagers()
+        {
+            powerManagment.DetachDevice();
+            protocolManager.DetachDevice();
         }
 
         private void DetachDiagDevices()
