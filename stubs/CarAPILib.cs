@@ -1,5 +1,9 @@
 // Заглушка библиотеки CarAPILib (COM-библиотека производителя адаптера DiSco), которой здесь нет.
+// Вместо адаптеров и ЭБУ на стенде — простая модель: любой открытый адаптер доходит до одного ЭБУ (BenchECU),
+// который отвечает, пока линия питания UPLOAD включена.
 using System;
+using System.Threading;
+using CarExchangeStorageLib;
 using ECUConfiguratorLib;
 
 namespace CarAPILib
@@ -90,96 +94,331 @@ namespace CarAPILib
         void OpenDeviceFunctionality(DeviceFunctionality functionality);
     }
 
-    // Общее у всех адаптеров.
+    // Общее у всех адаптеров: подключается только к своему типу устройства и открывает только то, что предлагает.
     public abstract class CoDiagnosticsDevice : IDiagnosticsDevice
     {
+        private readonly DeviceType deviceType;
+        private readonly DeviceFunctionality functionality;
+        private bool attached = false;
+        private bool opened = false;
+
+        protected CoDiagnosticsDevice(DeviceType deviceType, DeviceFunctionality functionality)
+        {
+            this.deviceType = deviceType;
+            this.functionality = functionality;
+        }
+
         public bool AttachDevice(DeviceType deviceType, string serial, string guid)
         {
-            throw new NotImplementedException();
+            attached = (this.deviceType == deviceType);
+            return attached;
         }
 
         public void DetachDevice()
         {
-            throw new NotImplementedException();
+            attached = false;
+            opened = false;
         }
 
         public bool IsDeviceFunctionalityAvailableForOpening(DeviceFunctionality functionality)
         {
-            throw new NotImplementedException();
+            return attached && (this.functionality == functionality);
         }
 
         public void OpenDeviceFunctionality(DeviceFunctionality functionality)
         {
-            throw new NotImplementedException();
+            if (false == IsDeviceFunctionalityAvailableForOpening(functionality))
+            {
+                throw new InvalidOperationException("Функция устройства недоступна");
+            }
+            opened = true;
+        }
+
+        // Передаёт запрос ЭБУ на стенде; null, если устройство не открыто или ЭБУ не ответил.
+        internal CoKWP2000Packet Send(CoKWP2000Packet request)
+        {
+            return opened ? BenchECU.Answer(request) : null;
         }
     }
 
     public class CoDiagnosticsDevice_SMClass : CoDiagnosticsDevice
     {
+        public CoDiagnosticsDevice_SMClass() : base(DeviceType.SMART_MODULE, DeviceFunctionality.CAN)
+        {
+        }
     }
 
     public class CoDiagnosticsDevice_COMClass : CoDiagnosticsDevice
     {
+        public CoDiagnosticsDevice_COMClass() : base(DeviceType.COM, DeviceFunctionality.CAN)
+        {
+        }
     }
 
     public class CoDiagnosticsDevice_ELM327Class : CoDiagnosticsDevice
     {
+        public CoDiagnosticsDevice_ELM327Class() : base(DeviceType.ELM327, DeviceFunctionality.OBDII)
+        {
+        }
     }
 
     public class CoDiagnosticsDevice_DiSco2CANClass : CoDiagnosticsDevice
     {
+        public CoDiagnosticsDevice_DiSco2CANClass() : base(DeviceType.DSCO2CAN, DeviceFunctionality.DiSco2CAN)
+        {
+        }
     }
 
     public class CoDiagnosticsDevice_ScanMasterCANClass : CoDiagnosticsDevice
     {
+        public CoDiagnosticsDevice_ScanMasterCANClass() : base(DeviceType.SCANMASTERCAN, DeviceFunctionality.CAN)
+        {
+        }
     }
 
+    // Питание ЭБУ на стенде: линия UPLOAD устройства, к которому подключено управление питанием.
     public class CoPowerManagment
     {
+        private IDiagnosticsDevice device = null;
+
         public void AttachDevice(IDiagnosticsDevice device)
         {
-            throw new NotImplementedException();
+            this.device = device;
         }
 
+        // Без устройства линия питание не держит.
         public void DetachDevice()
         {
-            throw new NotImplementedException();
+            device = null;
+            BenchECU.SetPower(false);
         }
 
         public void SetPowerLineState(PowerLine line, PowerLineState state)
         {
-            throw new NotImplementedException();
+            if (null == device)
+            {
+                throw new InvalidOperationException("Устройство не подключено");
+            }
+            BenchECU.SetPower(PowerLineState.LINE_ON == state);
         }
     }
 
     public class CoPrioritySender
     {
-        public IConnectionControl ConnectionControl
+        internal CoPrioritySender(IConnectionControl connectionControl)
         {
-            get { throw new NotImplementedException(); }
+            ConnectionControl = connectionControl;
         }
+
+        public IConnectionControl ConnectionControl { get; }
     }
 
     public class CoProtocolManager
     {
+        private CoDiagnosticsDevice device = null;
+        internal CoProtocol Protocol = null;
+
+        public CoProtocolManager()
+        {
+            PrioritySender = new CoPrioritySender(new CoConnectionControl(this));
+        }
+
+        public CoPrioritySender PrioritySender { get; }
+
         public void AttachDevice(IDiagnosticsDevice device)
         {
-            throw new NotImplementedException();
+            this.device = (CoDiagnosticsDevice)device;
         }
 
         public void DetachDevice()
         {
-            throw new NotImplementedException();
-        }
-
-        public CoPrioritySender PrioritySender
-        {
-            get { throw new NotImplementedException(); }
+            device = null;
         }
 
         public void LoadProtocol(CoProtocol protocol)
         {
+            Protocol = protocol;
+        }
+
+        // Передаёт запрос через подключённое устройство; null, если ответа нет.
+        internal CoKWP2000Packet Send(CoKWP2000Packet request)
+        {
+            CoDiagnosticsDevice current = device;
+            return (null == current) ? null : current.Send(request);
+        }
+    }
+
+    // Соединение с ЭБУ в своём потоке: открывается запросом протокола и, пока не идёт очередь,
+    // проверяется его запросом проверки каждый период проверки.
+    internal class CoConnectionControl : IConnectionControl
+    {
+        private readonly CoProtocolManager manager;
+        private readonly CoKWP2000Exchange exchange;
+        private readonly AutoResetEvent disconnectRequested = new AutoResetEvent(false);
+        private volatile ConnectionState state = ConnectionState.Disconnected;
+
+        public event ConnectionStateEventHandler OnConnectionStateChanged;
+
+        internal CoConnectionControl(CoProtocolManager manager)
+        {
+            this.manager = manager;
+            exchange = new CoKWP2000Exchange(this, manager);
+        }
+
+        public ConnectionState ConnectionState
+        {
+            get { return state; }
+        }
+
+        public IGeneralExchange Exchange
+        {
+            get { return exchange; }
+        }
+
+        public void Connect()
+        {
+            if (ConnectionState.Disconnected != state)
+            {
+                return;
+            }
+            disconnectRequested.Reset();
+            SetState(ConnectionState.InitiatingConnection, 0);
+            new Thread(Run) { IsBackground = true }.Start();
+        }
+
+        public void Disconnect()
+        {
+            if (ConnectionState.Disconnected != state)
+            {
+                disconnectRequested.Set();
+            }
+        }
+
+        private void Run()
+        {
+            SetState(ConnectionState.CheckECU, 50);
+            if (false == IsAnsweredPositively(manager.Protocol.ConnectRequest))
+            {
+                SetState(ConnectionState.StopConnecting, 0);
+                SetState(ConnectionState.Disconnected, 0);
+                return;
+            }
+            SetState(ConnectionState.Connected, 100);
+
+            while (false == disconnectRequested.WaitOne(manager.Protocol.ConnectionCheckPeriod))
+            {
+                if (exchange.Running)
+                {
+                    continue;
+                }
+                SetState(ConnectionState.Checking, 100);
+                if (false == IsAnsweredPositively(manager.Protocol.CheckRequest))
+                {
+                    SetState(ConnectionState.Disconnected, 0);
+                    return;
+                }
+                SetState(ConnectionState.Connected, 100);
+            }
+
+            SetState(ConnectionState.Disconnecting, 0);
+            exchange.Stop();
+            SetState(ConnectionState.Disconnected, 0);
+        }
+
+        private bool IsAnsweredPositively(CoKWP2000Packet request)
+        {
+            CoKWP2000Packet answer = manager.Send(request);
+            return (null != answer) && (request.CreateEmptyPositiveResponse().SID == answer.SID);
+        }
+
+        private void SetState(ConnectionState state, double progress)
+        {
+            this.state = state;
+            OnConnectionStateChanged?.Invoke(state, progress);
+        }
+    }
+
+    // Обмен очередями пар запрос/ответ с ЭБУ.
+    internal class CoKWP2000Exchange : IGeneralExchange, IKWP2000Exchange
+    {
+        private readonly CoConnectionControl connection;
+        private readonly CoProtocolManager manager;
+        private CoExchangeStorage log = new CoExchangeStorage();
+
+        public event SequenceStepEventHandler OnSequenceStep;
+        public event SequenceCompleteEventHandler OnSequenceComplete;
+
+        internal CoKWP2000Exchange(CoConnectionControl connection, CoProtocolManager manager)
+        {
+            this.connection = connection;
+            this.manager = manager;
+        }
+
+        public IExchangeStorage exchangeStorage
+        {
+            get { return log; }
+        }
+
+        internal bool Running
+        {
+            get { return false; }
+        }
+
+        public bool ProcessSequence(IExchangeStorage storage, object taskID, bool option, UInt32 option1, UInt32 option2)
+        {
             throw new NotImplementedException();
+        }
+
+        internal void Stop()
+        {
+        }
+    }
+
+    // ЭБУ на стенде, единственный; отвечает, пока линия UPLOAD держит питание.
+    internal static class BenchECU
+    {
+        private static readonly object sync = new object();
+        private static bool powered = false;
+
+        internal static void SetPower(bool on)
+        {
+            lock (sync)
+            {
+                powered = on;
+            }
+        }
+
+        // Ответ ЭБУ на запрос; null, если ЭБУ без питания.
+        internal static CoKWP2000Packet Answer(CoKWP2000Packet request)
+        {
+            lock (sync)
+            {
+                if (false == powered)
+                {
+                    return null;
+                }
+                switch (request.SID)
+                {
+                    case 0x10:
+                        return Positive(request, request.data);
+                    case 0x3E:
+                        return Positive(request);
+                    default:
+                        return Negative(request, 0x11);
+                }
+            }
+        }
+
+        private static CoKWP2000Packet Positive(CoKWP2000Packet request, params byte[] data)
+        {
+            CoKWP2000Packet answer = request.CreateEmptyPositiveResponse();
+            answer.data = data;
+            return answer;
+        }
+
+        private static CoKWP2000Packet Negative(CoKWP2000Packet request, byte code)
+        {
+            return new CoKWP2000Packet { SID = 0x7F, data = new byte[] { request.SID, code } };
         }
     }
 
