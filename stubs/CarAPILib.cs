@@ -1,7 +1,10 @@
 // Заглушка библиотеки CarAPILib (COM-библиотека производителя адаптера DiSco), которой здесь нет.
 // Вместо адаптеров и ЭБУ на стенде — простая модель: любой открытый адаптер доходит до одного ЭБУ (BenchECU),
 // который отвечает, пока линия питания UPLOAD включена.
+// Скрипты элементов очереди (см. CarExchangeStorageLib.cs) обмен не исполняет.
 using System;
+using System.IO;
+using System.Linq;
 using System.Threading;
 using CarExchangeStorageLib;
 using ECUConfiguratorLib;
@@ -338,12 +341,16 @@ namespace CarAPILib
         }
     }
 
-    // Обмен очередями пар запрос/ответ с ЭБУ.
+    // Обмен очередями пар запрос/ответ с ЭБУ; exchangeStorage — журнал последней очереди: каждый посланный запрос
+    // с пришедшим на него ответом.
     internal class CoKWP2000Exchange : IGeneralExchange, IKWP2000Exchange
     {
         private readonly CoConnectionControl connection;
         private readonly CoProtocolManager manager;
+        private readonly object sync = new object();
         private CoExchangeStorage log = new CoExchangeStorage();
+        private volatile Thread sequence = null;
+        private volatile bool stopRequested = false;
 
         public event SequenceStepEventHandler OnSequenceStep;
         public event SequenceCompleteEventHandler OnSequenceComplete;
@@ -361,30 +368,105 @@ namespace CarAPILib
 
         internal bool Running
         {
-            get { return false; }
+            get { return null != sequence; }
         }
 
+        // Запускает очередь в своём потоке; false, если нет соединения или очередь уже идёт.
         public bool ProcessSequence(IExchangeStorage storage, object taskID, bool option, UInt32 option1, UInt32 option2)
         {
-            throw new NotImplementedException();
+            lock (sync)
+            {
+                ConnectionState state = connection.ConnectionState;
+                if (((ConnectionState.Connected != state) && (ConnectionState.Checking != state)) || (null != sequence))
+                {
+                    return false;
+                }
+                log = new CoExchangeStorage();
+                stopRequested = false;
+                sequence = new Thread(() => Run(storage, taskID)) { IsBackground = true };
+                sequence.Start();
+            }
+            return true;
         }
 
+        // Шлёт запрос каждой пары и сравнивает ответ с ожидаемым; на первом расхождении или без ответа останавливается.
+        private void Run(IExchangeStorage storage, object taskID)
+        {
+            CarExchangeStorageLib.IExchangeStorage items = (CarExchangeStorageLib.IExchangeStorage)storage;
+            bool succeeded = true;
+            for (int i = 0; succeeded && (i < items.count); i++)
+            {
+                if (stopRequested)
+                {
+                    sequence = null;
+                    return;
+                }
+                IExchangeData item = items.get_Items(i);
+                CoKWP2000Packet request = (CoKWP2000Packet)item.Request;
+                CoKWP2000Packet answer = manager.Send(request);
+                log.AddItem(new CoExchangeData { Request = request, Response = answer });
+                succeeded = (null != answer) && ((CoKWP2000Packet)item.Response).IsEqual(answer);
+                if (succeeded)
+                {
+                    OnSequenceStep?.Invoke(storage, taskID, (UInt32)(i + 1), (UInt32)items.count);
+                }
+            }
+            sequence = null;
+            OnSequenceComplete?.Invoke(storage, taskID, succeeded);
+        }
+
+        // Останавливает идущую очередь, не сообщая о её завершении, и ждёт её потока.
         internal void Stop()
         {
+            Thread current;
+            lock (sync)
+            {
+                current = sequence;
+                stopRequested = true;
+            }
+            if (null != current)
+            {
+                current.Join();
+            }
         }
     }
 
     // ЭБУ на стенде, единственный; отвечает, пока линия UPLOAD держит питание.
+    // Флэш программ: 1,5 МБ с адреса 0xA0000000 (в запросах — младшие 24 бита адреса), 0xFF там, где стёрто;
+    // хранится в файле ECU.bin рабочего каталога: читается при включении питания, пишется при выключении.
     internal static class BenchECU
     {
+        private const int FlashSize = 0x180000;
+        private const string FlashFile = "ECU.bin";
         private static readonly object sync = new object();
-        private static bool powered = false;
+        // null, пока ЭБУ без питания.
+        private static byte[] flash = null;
+        // Куда пишет следующий 36 и где кончается объявленная запросом 34 длина.
+        private static int downloadAddress = 0;
+        private static int downloadEnd = 0;
+        // Итог последней проверки суммы (31 01), который отдаёт 33 01.
+        private static byte checkStatus = 0x00;
 
         internal static void SetPower(bool on)
         {
             lock (sync)
             {
-                powered = on;
+                if (on == (null != flash))
+                {
+                    return;
+                }
+                if (false == on)
+                {
+                    File.WriteAllBytes(FlashFile, flash);
+                    flash = null;
+                    return;
+                }
+                flash = Enumerable.Repeat((byte)0xFF, FlashSize).ToArray();
+                if (File.Exists(FlashFile))
+                {
+                    byte[] saved = File.ReadAllBytes(FlashFile);
+                    Array.Copy(saved, flash, Math.Min(saved.Length, FlashSize));
+                }
             }
         }
 
@@ -393,20 +475,82 @@ namespace CarAPILib
         {
             lock (sync)
             {
-                if (false == powered)
+                if (null == flash)
                 {
                     return null;
                 }
+                byte[] data = request.data;
                 switch (request.SID)
                 {
                     case 0x10:
-                        return Positive(request, request.data);
+                        return Positive(request, data);
                     case 0x3E:
+                    case 0x37:
+                        return Positive(request);
+                    case 0x31:
+                        return StartRoutine(request);
+                    case 0x33:
+                        return Positive(request, (0x01 == data[0]) ? checkStatus : data[0]);
+                    case 0x34:
+                        int address = Address(data, 0);
+                        int length = Address(data, 4);
+                        if (FlashSize < address + length)
+                        {
+                            return Negative(request, 0x31);
+                        }
+                        downloadAddress = address;
+                        downloadEnd = address + length;
+                        return Positive(request, 0xFE);
+                    case 0x36:
+                        if (downloadEnd < downloadAddress + data.Length)
+                        {
+                            return Negative(request, 0x31);
+                        }
+                        Array.Copy(data, 0, flash, downloadAddress, data.Length);
+                        downloadAddress += data.Length;
                         return Positive(request);
                     default:
                         return Negative(request, 0x11);
                 }
             }
+        }
+
+        // 31 02 начало(3) конец(3) стирает диапазон; 31 01 начало(3) конец(3) [сумма(2)] сверяет 16-битную сумму его байтов.
+        private static CoKWP2000Packet StartRoutine(CoKWP2000Packet request)
+        {
+            byte[] data = request.data;
+            int start = Address(data, 1);
+            int end = Address(data, 4);
+            if ((end < start) || (FlashSize <= end))
+            {
+                return Negative(request, 0x31);
+            }
+            switch (data[0])
+            {
+                case 0x02:
+                    for (int i = start; i <= end; i++)
+                    {
+                        flash[i] = 0xFF;
+                    }
+                    break;
+                case 0x01:
+                    UInt16 sum = 0;
+                    for (int i = start; i <= end; i++)
+                    {
+                        sum = (UInt16)(sum + flash[i]);
+                    }
+                    checkStatus = (byte)(((9 == data.Length) && (sum != ((data[7] << 8) | data[8]))) ? 0x01 : 0x00);
+                    break;
+                default:
+                    return Negative(request, 0x12);
+            }
+            return Positive(request, data[0]);
+        }
+
+        // Три байта адреса или длины с позиции index.
+        private static int Address(byte[] data, int index)
+        {
+            return (data[index] << 16) | (data[index + 1] << 8) | data[index + 2];
         }
 
         private static CoKWP2000Packet Positive(CoKWP2000Packet request, params byte[] data)

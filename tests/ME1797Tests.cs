@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using System.Xml;
+using CarAPILib;
 using Xunit;
 
 // Окна программы открываются по одному.
@@ -73,15 +76,100 @@ namespace ME1797.Tests
         {
             using (global::ME1797.ME1797 form = OpenForm())
             {
-                bool answered = false;
-                using (AnswerWhenOpened("", dialog => { answered = true; Click(dialog, "OK"); }))
+                string caption = null;
+                using (AnswerWhenOpened(dialog => { caption = dialog.Text; Click(dialog, "OK"); }))
                 {
                     ((Button)form.Controls["buttonConnection"]).PerformClick();
                 }
-                Assert.True(answered);
+                Assert.Equal("", caption);
                 Assert.False(Api().DeviceOpened());
                 Assert.Equal("Отключено", form.Controls["lblConnectionState"].Text);
             }
+        }
+
+        // Образ, записанный в УАЗ Е3 ME (с контрольной суммой), после отключения лежит во флэш ЭБУ в записанных диапазонах.
+        [Fact]
+        public void WriteFlashWritesImageIntoECU()
+        {
+            string caption;
+            byte[] image = WriteFlash(2, "OK", out caption);
+            Assert.Equal("", caption);
+
+            byte[] flash = File.ReadAllBytes("ECU.bin");
+            int[][] ranges = { new[] { 0x8000, 0x12FFF }, new[] { 0x40000, 0xFFFFF }, new[] { 0x0, 0x7FFF }, new[] { 0x20000, 0x3FFFF } };
+            foreach (int[] range in ranges)
+            {
+                int length = range[1] - range[0] + 1;
+                Assert.Equal(image.Skip(range[0]).Take(length), flash.Skip(range[0]).Take(length));
+            }
+        }
+
+        // ЭБУ теряет питание посреди записи: окно предлагает сохранить лог, и Log.xml хранит шаги до сбоя.
+        [Fact]
+        public void FailedWriteSavesLog()
+        {
+            File.Delete("Log.xml");
+            IGeneralExchange exchange = Api().protocolManager.PrioritySender.ConnectionControl.Exchange;
+            SequenceStepEventHandler powerOff = (seq, taskID, step, count) =>
+            {
+                if (10 == step)
+                {
+                    Api().powerManagment.SetPowerLineState(PowerLine.UPLOAD, PowerLineState.LINE_OFF);
+                }
+            };
+            string caption;
+            exchange.OnSequenceStep += powerOff;
+            try
+            {
+                WriteFlash(0, "Yes", out caption);
+            }
+            finally
+            {
+                exchange.OnSequenceStep -= powerOff;
+            }
+            Assert.Equal("Ошибка", caption);
+
+            XmlDocument log = new XmlDocument();
+            log.Load("Log.xml");
+            XmlNodeList steps = log.SelectNodes("/ExchangeStorage/ExchangeData");
+            Assert.Equal(11, steps.Count);
+            Assert.Equal("31 02 00 00 00 00 7F FF", steps[0].Attributes["Request"].Value);
+            Assert.Equal("71 02", steps[0].Attributes["Response"].Value);
+            Assert.Equal("76", steps[9].Attributes["Response"].Value);
+            Assert.Null(steps[10].Attributes["Response"]);
+        }
+
+        // Пишет случайный образ в 1 МБ в ЭБУ типа ecuType: "Запись" с этим образом, "Подключиться",
+        // кнопка buttonText в закрывающем сообщении, "Отключить". Отдаёт образ и заголовок сообщения.
+        private static byte[] WriteFlash(int ecuType, string buttonText, out string caption)
+        {
+            byte[] image = new byte[0x100000];
+            new Random().NextBytes(image);
+            File.WriteAllBytes("image.bin", image);
+            string closingCaption = null;
+            using (global::ME1797.ME1797 form = OpenForm())
+            {
+                Button connection = (Button)form.Controls["buttonConnection"];
+                ((ComboBox)form.Controls["comboBoxECUType"]).SelectedIndex = ecuType;
+                using (AnswerWhenOpened(dialog =>
+                {
+                    AllControls(dialog).OfType<ComboBox>().ElementAt(1).Text = Path.GetFullPath("image.bin");
+                    Click(dialog, "Open");
+                }))
+                {
+                    ((Button)form.Controls["buttonWriteFlash"]).PerformClick();
+                }
+
+                using (AnswerWhenOpened(dialog => { closingCaption = dialog.Text; Click(dialog, buttonText); }))
+                {
+                    connection.PerformClick();
+                    WaitFor(() => null != closingCaption);
+                }
+                connection.PerformClick();
+                Assert.False(Api().DeviceOpened());
+            }
+            caption = closingCaption;
+            return image;
         }
 
         private static global::ME1797.ME1797 OpenForm()
@@ -109,13 +197,13 @@ namespace ME1797.Tests
             }
         }
 
-        // Когда откроется окно с заголовком caption, отдаёт его answer.
-        private static Timer AnswerWhenOpened(string caption, Action<Form> answer)
+        // Когда поверх формы откроется окно, отдаёт его answer.
+        private static Timer AnswerWhenOpened(Action<Form> answer)
         {
             Timer timer = new Timer { Interval = 100 };
             timer.Tick += delegate
             {
-                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => caption == f.Text);
+                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => false == f is global::ME1797.ME1797);
                 if (null != dialog)
                 {
                     timer.Stop();
@@ -139,9 +227,16 @@ namespace ME1797.Tests
             }
         }
 
+        // Нажимает в окне кнопку buttonText, а где её нет — закрывает окно, чтобы тест не повис.
         private static void Click(Form dialog, string buttonText)
         {
-            AllControls(dialog).OfType<Button>().First(b => buttonText == b.Text).PerformClick();
+            Button button = AllControls(dialog).OfType<Button>().FirstOrDefault(b => buttonText == b.Text);
+            if (null == button)
+            {
+                dialog.Close();
+                return;
+            }
+            button.PerformClick();
         }
     }
 }
