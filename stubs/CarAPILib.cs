@@ -246,8 +246,7 @@ namespace CarAPILib
         // Передаёт запрос через подключённое устройство; null, если ответа нет.
         internal CoKWP2000Packet Send(CoKWP2000Packet request)
         {
-            CoDiagnosticsDevice current = device;
-            return (null == current) ? null : current.Send(request);
+            return device.Send(request);
         }
     }
 
