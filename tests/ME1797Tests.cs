@@ -45,7 +45,7 @@ namespace ME1797.Tests
             Assert.Equal("ME1797 - ВАЗ", title);
             Assert.Equal(new[] { "ВАЗ ME17.9.7", "УАЗ Е3 M17.9.7", "УАЗ Е3 ME17.9.7", "УАЗ Е4 M(E)17.9.7" }, types);
         }
-    
+
         // "Подключиться" с выбранным типом ЭБУ подключается к ЭБУ, повторное нажатие отключается.
         [Fact]
         public void ConnectionButtonConnectsAndDisconnects()
