@@ -280,6 +280,7 @@ namespace ME1797
                 }
                 currentWrSeqItemIndex++;
                 currentWrSeqItemInProgress = false;
+                ExecuteCurrentSequence();
             }
             else
             {
@@ -342,6 +343,12 @@ namespace ME1797
             currentWrSeqItemIndex = 0;
             currentWrSeqItemInProgress = false;
             this.wrSeq = wrSeq;
+
+            // К уже подключённому ЭБУ запись начинается сразу, иначе - по событию подключения.
+            if ((null != connectionControl) && ((ConnectionState.Connected == connectionControl.ConnectionState) || (ConnectionState.Checking == connectionControl.ConnectionState)))
+            {
+                ExecuteCurrentSequence();
+            }
         }
 
         // Записывает таск в файл.
@@ -525,6 +532,12 @@ namespace ME1797
 
             // 0xFE строго
             if ((0==stepSize) || (0xFE<stepSize))
+            {
+                return false;
+            }
+
+            // Образ должен покрывать весь записываемый диапазон.
+            if (data.Length < dataOffset + dataLength)
             {
                 return false;
             }

@@ -87,13 +87,13 @@ namespace ME1797.Tests
             }
         }
 
-        // Образ, записанный в УАЗ Е3 ME (с контрольной суммой), после отключения лежит во флэш ЭБУ в записанных диапазонах.
+        // Образ, записанный в УАЗ Е3 ME (с контрольной суммой), после отключения лежит во флэш ЭБУ в записанных диапазонах;
+        // образ короче этих диапазонов окно не пишет, а сообщает об ошибке.
         [Fact]
         public void WriteFlashWritesImageIntoECU()
         {
-            string caption;
-            byte[] image = WriteFlash(2, "OK", out caption);
-            Assert.Equal("", caption);
+            byte[] image = RandomImage();
+            Assert.Equal("", WriteFlash(2, image, false, "OK"));
 
             byte[] flash = File.ReadAllBytes("ECU.bin");
             int[][] ranges = { new[] { 0x8000, 0x12FFF }, new[] { 0x40000, 0xFFFFF }, new[] { 0x0, 0x7FFF }, new[] { 0x20000, 0x3FFFF } };
@@ -102,6 +102,49 @@ namespace ME1797.Tests
                 int length = range[1] - range[0] + 1;
                 Assert.Equal(image.Skip(range[0]).Take(length), flash.Skip(range[0]).Take(length));
             }
+
+            Assert.Equal("", WriteFlash(2, image.Take(0x10000).ToArray(), true, "OK"));
+            Assert.Equal(flash, File.ReadAllBytes("ECU.bin"));
+        }
+
+        // УАЗ Е4 пишется по частям: "Запись" при подключённом ЭБУ начинает первую, а каждая следующая начинается
+        // по завершении предыдущей, даже пока проверка связи не отвечает.
+        [Fact]
+        public void WriteFlashWhileConnectedWritesAllPartsOfE4()
+        {
+            IConnectionControl control = Api().protocolManager.PrioritySender.ConnectionControl;
+            System.Threading.ManualResetEvent written = new System.Threading.ManualResetEvent(false);
+            int parts = 0;
+            SequenceCompleteEventHandler complete = (seq, taskID, succeeded) =>
+            {
+                if (4 == ++parts)
+                {
+                    written.Set();
+                }
+            };
+            ConnectionStateEventHandler holdCheck = (state, progress) =>
+            {
+                if (ConnectionState.Checking == state)
+                {
+                    written.WaitOne();
+                }
+            };
+            byte[] image = RandomImage();
+            control.Exchange.OnSequenceComplete += complete;
+            control.OnConnectionStateChanged += holdCheck;
+            try
+            {
+                Assert.Equal("", WriteFlash(3, image, true, "OK"));
+            }
+            finally
+            {
+                written.Set();
+                control.OnConnectionStateChanged -= holdCheck;
+                control.Exchange.OnSequenceComplete -= complete;
+            }
+            byte[] flash = File.ReadAllBytes("ECU.bin");
+            Assert.Equal(image.Take(0x14000), flash.Take(0x14000));
+            Assert.Equal(image.Skip(0x20000), flash.Skip(0x20000).Take(0xE0000));
         }
 
         // ЭБУ теряет питание посреди записи: окно предлагает сохранить лог, и Log.xml хранит шаги до сбоя.
@@ -117,17 +160,15 @@ namespace ME1797.Tests
                     Api().powerManagment.SetPowerLineState(PowerLine.UPLOAD, PowerLineState.LINE_OFF);
                 }
             };
-            string caption;
             exchange.OnSequenceStep += powerOff;
             try
             {
-                WriteFlash(0, "Yes", out caption);
+                Assert.Equal("Ошибка", WriteFlash(0, RandomImage(), false, "Yes"));
             }
             finally
             {
                 exchange.OnSequenceStep -= powerOff;
             }
-            Assert.Equal("Ошибка", caption);
 
             XmlDocument log = new XmlDocument();
             log.Load("Log.xml");
@@ -139,37 +180,51 @@ namespace ME1797.Tests
             Assert.Null(steps[10].Attributes["Response"]);
         }
 
-        // Пишет случайный образ в 1 МБ в ЭБУ типа ecuType: "Запись" с этим образом, "Подключиться",
-        // кнопка buttonText в закрывающем сообщении, "Отключить". Отдаёт образ и заголовок сообщения.
-        private static byte[] WriteFlash(int ecuType, string buttonText, out string caption)
+        private static byte[] RandomImage()
         {
             byte[] image = new byte[0x100000];
             new Random().NextBytes(image);
+            return image;
+        }
+
+        // Пишет образ image в ЭБУ типа ecuType: "Запись" с этим образом, "Подключиться" (при connectFirst - до "Записи"),
+        // кнопка buttonText в первом сообщении после выбора файла, "Отключить". Отдаёт заголовок сообщения.
+        private static string WriteFlash(int ecuType, byte[] image, bool connectFirst, string buttonText)
+        {
             File.WriteAllBytes("image.bin", image);
-            string closingCaption = null;
+            string caption = null;
+            Timer answer = null;
             using (global::ME1797.ME1797 form = OpenForm())
             {
                 Button connection = (Button)form.Controls["buttonConnection"];
                 ((ComboBox)form.Controls["comboBoxECUType"]).SelectedIndex = ecuType;
+                if (true == connectFirst)
+                {
+                    connection.PerformClick();
+                    WaitFor(() => "Отключить" == connection.Text);
+                }
                 using (AnswerWhenOpened(dialog =>
                 {
                     AllControls(dialog).OfType<ComboBox>().ElementAt(1).Text = Path.GetFullPath("image.bin");
                     Click(dialog, "Open");
+                    answer = AnswerWhenOpened(message => { caption = message.Text; Click(message, buttonText); });
                 }))
                 {
                     ((Button)form.Controls["buttonWriteFlash"]).PerformClick();
                 }
 
-                using (AnswerWhenOpened(dialog => { closingCaption = dialog.Text; Click(dialog, buttonText); }))
+                using (answer)
                 {
-                    connection.PerformClick();
-                    WaitFor(() => null != closingCaption);
+                    if (false == connectFirst)
+                    {
+                        connection.PerformClick();
+                    }
+                    WaitFor(() => null != caption);
                 }
                 connection.PerformClick();
                 Assert.False(Api().DeviceOpened());
             }
-            caption = closingCaption;
-            return image;
+            return caption;
         }
 
         private static global::ME1797.ME1797 OpenForm()
