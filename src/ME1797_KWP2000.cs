@@ -201,7 +201,7 @@ namespace ME1797
                 return;
 
             IKWP2000Exchange ex = (IKWP2000Exchange)connectionControl.Exchange;
-            if (false == ex.ProcessSequence((CarAPILib.IExchangeStorage)wrSeq[currentWrSeqItemIndex], "WRSEQ", false, 0, 0))
+            if (false == ex.ProcessSequence((CarAPILib.IExchangeStorage)wrSeq[currentWrSeqItemIndex], WRSEQ, false, 0, 0))
             {
                 MessageBox.Show("Ошибка выполнения операции " + (currentWrSeqItemIndex + 1) + " из " + wrSeq.Count);
                 wrSeq = null;
@@ -249,7 +249,7 @@ namespace ME1797
             {
                 if (null != wrSeq)
                 {
-                    if (DialogResult.Yes == MessageBox.Show("Ошибка выполнения операции " + (int)(currentWrSeqItemIndex + 1) + " из "
+                    if (DialogResult.Yes == MessageBox.Show("Ошибка выполнения операции " + (currentWrSeqItemIndex + 1) + " из "
                                                             + wrSeq.Count + "\r\n\r\nСохранить лог операции?", "Ошибка", MessageBoxButtons.YesNo))
                     {
                         List<CarExchangeStorageLib.IExchangeStorage> stor = new List<CarExchangeStorageLib.IExchangeStorage>();
@@ -356,7 +356,7 @@ namespace ME1797
         {
             ExportStorageToFile(ref wrSeq, @"C:\2.xml");
             IKWP2000Exchange ex = (IKWP2000Exchange)connectionControl.Exchange;
-            if (false == ex.ProcessSequence((CarAPILib.IExchangeStorage)(object)wrSeq, WRSEQ, false, 0, 0))
+            if (false == ex.ProcessSequence((CarAPILib.IExchangeStorage)wrSeq, WRSEQ, false, 0, 0))
             {
                 MessageBox.Show("Ошибка выполнения");
             }
@@ -551,13 +551,13 @@ namespace ME1797
 
             for (int factOffset = 0; factOffset < dataLength; factOffset += (int)stepSize)
             {
-                UInt32 curStepSize = (UInt32)dataLength - (UInt32)factOffset;
+                UInt32 curStepSize = dataLength - (UInt32)factOffset;
                 if (stepSize < curStepSize)
                 {
                     curStepSize = stepSize; 
                 }
                 byte[] curData = new byte[curStepSize];
-                Array.Copy(data, (long)(factOffset + (long)dataOffset), curData, 0, curStepSize);
+                Array.Copy(data, factOffset + (long)dataOffset, curData, 0, curStepSize);
 
                 if (false == AddCommand(wrSeq, 0x36, curData, new byte[0]))
                 {
